@@ -1,0 +1,7 @@
+namespace DisableContextMenuItems
+{
+    public class SettingsHelper
+    {
+        public static bool RenMove = false;
+    }
+}
