@@ -1,0 +1,7 @@
+namespace Licensing
+{
+    public class Messages
+    {
+        public static string Version = "1";
+    }
+}
